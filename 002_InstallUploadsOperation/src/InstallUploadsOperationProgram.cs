@@ -28,9 +28,10 @@ namespace InstallUploadsOperation
                 // 10.4 upgrade sometimes appends '"' to the path
                 string programArg = args[0].TrimEnd('"');
 
-                // The argument may be the install folder, its bin folder, or the file itself; each
-                // step descends only when the current path is a directory.
-                if (Directory.Exists(programArg))
+                // The argument may be the install folder, its bin folder, or the file itself; the
+                // first step descends only when a bin folder is there, the second only when the
+                // current path is a directory.
+                if (Directory.Exists(Path.Combine(programArg, "bin")))
                 {
                     programArg = Path.Combine(programArg, "bin");
                 }

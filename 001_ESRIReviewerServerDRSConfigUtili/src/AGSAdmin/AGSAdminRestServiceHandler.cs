@@ -437,7 +437,7 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin
             {
                 using (var file = File.Create(tempFile))
                 {
-                    resource.CopyStream( file);
+                    MapserverResourcing.CopyStream(resource, file);
                 }
             }
 
