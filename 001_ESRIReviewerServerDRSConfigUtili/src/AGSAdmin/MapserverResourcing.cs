@@ -149,13 +149,16 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin
             {
                 // Every argument is quoted so paths with spaces stay whole, and the script
                 // directory is passed last.
-                string commandLine = string.Format(
-                    "\"{0}\" \"{1}\" \"{2}\" \"{3}\" \"{4}\"",
-                    pythonExecutable, pythonScript, mxdLocation, newReviewerWorkspace, pythonScriptDir);
+                string arguments = string.Format(
+                    "\"{0}\" \"{1}\" \"{2}\" \"{3}\"",
+                    pythonScript, mxdLocation, newReviewerWorkspace, pythonScriptDir);
+                string commandLine = string.Format("\"{0}\" {1}", pythonExecutable, arguments);
 
                 try
                 {
-                    ProcessStartInfo startInfo = new ProcessStartInfo(commandLine);
+                    // The executable and its arguments are given apart: only Windows splits a
+                    // whole command line given as the file name.
+                    ProcessStartInfo startInfo = new ProcessStartInfo(pythonExecutable, arguments);
                     // The Python process runs inside the per-instance temp folder that holds the
                     // empty placeholder MXD.
                     startInfo.WorkingDirectory = _tempPath;

@@ -1,0 +1,6 @@
+{
+  "layers": [
+    { "name": "Sessions", "workspacePath": "old.sde", "datasetName": "REVSESSIONTABLE" },
+    { "name": "Points", "workspacePath": "old.sde", "datasetName": "REVTABLEPOINT" }
+  ]
+}
