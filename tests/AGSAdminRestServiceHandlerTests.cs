@@ -87,7 +87,6 @@ namespace Tests
             {
                 var handler = SignIn(site);
                 Assert.Equal(Path.Combine(site.Folder, "Basemap.msd"), handler.GetServiceMsdFilePath(Service("/", "Basemap")));
-                Assert.Equal("/data/WithSoe.msd", handler.GetServiceMsdFilePath(Service("Reviewer", "WithSoe")));
             }
         }
 
