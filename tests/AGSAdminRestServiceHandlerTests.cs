@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin;
 using ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin.JsonObjects;
 using Xunit;
@@ -12,7 +13,8 @@ namespace Tests
     public class AGSAdminRestServiceHandlerTests
     {
         const string SiteJson = @"{'username':'admin','password':'secret','items':[],'extensions':{},'folders':{
-            '/':[{'serviceName':'Basemap','type':'MapServer','configuredState':'STARTED','properties':{'filePath':'Basemap.msd'},'extensions':[]}],
+            '/':[{'serviceName':'Basemap','type':'MapServer','configuredState':'STARTED','properties':{'filePath':'Basemap.msd'},'extensions':[]},
+                {'serviceName':'errorReports','type':'MapServer'}],
             'Reviewer':[
               {'serviceName':'WithSoe','type':'MapServer','properties':{'filePath':'/data/WithSoe.msd'},
                'extensions':[{'typeName':'DRSSoe','capabilities':'','enabled':'false','properties':{'other':'1'}}]},
@@ -55,7 +57,7 @@ namespace Tests
             using (var site = new Site(SiteJson))
             {
                 var services = SignIn(site).GetServices().Select(service => service.ToString());
-                Assert.Equal(new[] { "Basemap.MapServer", "Reviewer/WithSoe.MapServer", "Reviewer/WithoutSoe.MapServer", "Reviewer/NoExtensions.MapServer" }, services);
+                Assert.Equal(new[] { "Basemap.MapServer", "errorReports.MapServer", "Reviewer/WithSoe.MapServer", "Reviewer/WithoutSoe.MapServer", "Reviewer/NoExtensions.MapServer" }, services);
             }
         }
 
@@ -112,6 +114,14 @@ namespace Tests
                 var other = handler.UploadFile(WriteFile(site, "Other.soe", "OtherSoe"));
                 Assert.Contains("No extension registered to update", handler.UpdateExtension(other.Item.itemID));
                 Assert.Contains("Unknown item", handler.RegisterExtension("nothing"));
+
+                // An upload that the server answers with an HTTP error throws that error.
+                site.Dispose();
+                var otherServer = new HttpListener();
+                otherServer.Prefixes.Add(site.Url.Replace("/arcgis/admin", "/other/"));
+                otherServer.Start();
+                Assert.Throws<WebException>(() => handler.UploadFile(WriteFile(site, "Other.soe", "OtherSoe")));
+                otherServer.Close();
             }
         }
 

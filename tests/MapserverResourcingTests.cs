@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Tests
@@ -14,17 +16,24 @@ namespace Tests
             .Select(folder => Path.Combine(folder, "python3")).First(File.Exists);
 
         const string MapDocument = "{'layers':[{'name':'Points','workspacePath':'old.sde','datasetName':'REVTABLEPOINT'}]}";
+        static MapserverResourcingTests()
+        {
+            // Mono keeps the machine registry in this folder, for the tests and the exes they run,
+            // so the keys the tests write stay out of the machine's own.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+        }
+
         const string SiteJson = @"{'username':'admin','password':'secret','items':[],'extensions':{},'folders':{'/':[],'Reviewer':[
             {'serviceName':'Map','type':'MapServer','configuredState':'STOPPED','properties':{'filePath':'Map.msd'},'extensions':[]}]}}";
 
         /// <summary>Runs the example exe under Mono on the site's service Reviewer/Map, whose MXD is <paramref name="mxd"/>.</summary>
-        static int RunExample(Site site, string mxd, out string output)
+        static int RunExample(Site site, string mxd, string python, out string output)
         {
             File.WriteAllText(Path.Combine(site.Folder, "Map.msd"), MapDocument.Replace('\'', '"'));
             File.WriteAllText(Path.Combine(site.Folder, "Map.mxd"), mxd);
             Directory.CreateDirectory(Path.Combine(site.Folder, "new.gdb"));
             Environment.SetEnvironmentVariable("PYTHONPATH", Path.Combine(Root, "stubs"));
-            return Mono.Run(Example, site.Url + " admin secret Reviewer/Map.MapServer \"" + Path.Combine(site.Folder, "new.gdb") + "\" \"" + Python + "\"", out output);
+            return Mono.Run(Example, site.Url + " admin secret Reviewer/Map.MapServer \"" + Path.Combine(site.Folder, "new.gdb") + "\" \"" + python + "\"", out output);
         }
 
         [Fact]
@@ -33,13 +42,30 @@ namespace Tests
             using (var site = new Site(SiteJson))
             {
                 string output;
-                Assert.Equal(0, RunExample(site, MapDocument.Replace('\'', '"'), out output));
+                Assert.Equal(0, RunExample(site, MapDocument.Replace('\'', '"'), Python, out output));
                 var newWorkspace = Path.Combine(site.Folder, "new.gdb");
                 Assert.Contains("Layer Points: old.sde -> " + newWorkspace, output);
                 Assert.Contains("True", output);
                 foreach (var document in new[] { "Map.mxd", "Map.msd" })
                     Assert.Contains("\"workspacePath\": \"" + newWorkspace + "\"", File.ReadAllText(Path.Combine(site.Folder, document)));
                 Assert.Equal("STARTED", site.Service("Reviewer", "Map")["configuredState"]);
+
+                // A script that writes more than the output pipe holds runs to its end.
+                var layers = string.Join(",", Enumerable.Repeat("{'name':'Points','workspacePath':'old.sde','datasetName':'REVTABLEPOINT'}", 2000));
+                Assert.Equal(0, RunExample(site, ("{'layers':[" + layers + "]}").Replace('\'', '"'), Python, out output));
+
+                // With no python executable given and only the 32-bit Python registered, that one is used.
+                var pythonDir = Path.Combine(site.Folder, "Python");
+                var python32 = Path.Combine(pythonDir, "ArcGIS", "python.exe");
+                Directory.CreateDirectory(Path.GetDirectoryName(python32));
+                File.WriteAllText(python32, "#!/bin/sh\nexec \"" + Python + "\" \"$@\"\n");
+                Process.Start("chmod", "+x \"" + python32 + "\"").WaitForExit();
+                using (var key = Registry.LocalMachine.CreateSubKey(@"Software\ESRI\Python"))
+                    key.SetValue("PythonDir", pythonDir);
+                var exitCode = RunExample(site, MapDocument.Replace('\'', '"'), "", out output);
+                Registry.LocalMachine.DeleteSubKeyTree(@"Software\ESRI");
+                Assert.Equal(0, exitCode);
+                Assert.Contains("Executing command: \"" + python32 + "\"", output);
             }
         }
 
@@ -49,7 +75,7 @@ namespace Tests
             using (var site = new Site(SiteJson))
             {
                 string output;
-                Assert.Equal(1, RunExample(site, "not a map document", out output));
+                Assert.Equal(1, RunExample(site, "not a map document", Python, out output));
                 Assert.Contains("Error: ", output);
                 Assert.Contains("False", output);
             }

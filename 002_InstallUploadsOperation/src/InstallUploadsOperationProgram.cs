@@ -81,10 +81,13 @@ namespace InstallUploadsOperation
                 doc.XmlResolver = null;
                 doc.Load(serverTypesDatLocation);
                 // The query takes only the first match; if no MapServer entry exists, MoveNext
-                // returns false and Current is null, so the next line throws and the catch returns
-                // ERROR.
+                // returns false and ERROR is returned, the file left as it is.
                 XPathNodeIterator iterator = doc.CreateNavigator().Select("//ServerObjectType[Name = 'MapServer']/Info/AllWebCapabilities");
-                iterator.MoveNext();
+                if (!iterator.MoveNext())
+                {
+                    Console.WriteLine("No MapServer capabilities found in " + serverTypesDatLocation);
+                    return ERROR;
+                }
                 var nodeValue = iterator.Current.Value;
 
                 // The check is case-insensitive and substring-based, so any capability containing

@@ -395,12 +395,17 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin
         private static bool JsonResponseIsError(string jsonResponse, out string message)
         {
             message = "";
-            // This is a plain text check: only bodies containing "error" anywhere are parsed. If
+            // Only bodies containing "error" anywhere are parsed, and only a status of "error" or an
+            // "error" member makes them an error; the word in a service name does not. If
             // "messages" is present but empty, the message stays "".
             if (!jsonResponse.Contains("error")) return false;
 
             var jsSerializer = new JavaScriptSerializer();
             var jsonObject = (Dictionary<string, object>)jsSerializer.DeserializeObject(jsonResponse);
+            object status;
+            jsonObject.TryGetValue("status", out status);
+            if (!"error".Equals(status as string, StringComparison.InvariantCultureIgnoreCase) && !jsonObject.ContainsKey("error"))
+                return false;
 
             if (!jsonObject.ContainsKey("messages"))
             {
@@ -539,12 +544,12 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin
             WebResponse wresp = null;
             try
             {
-                // Any failure while getting or reading the response yields null instead of an
-                // exception.
+                // A failure while getting or reading the response closes it and is rethrown; the
+                // response is closed after it is read as well.
                 wresp = wr.GetResponse();
-                var stream2 = wresp.GetResponseStream();
-                var sr2 = new StreamReader(stream2);
-                return sr2.ReadToEnd();
+                using (var stream2 = wresp.GetResponseStream())
+                using (var sr2 = new StreamReader(stream2))
+                    return sr2.ReadToEnd();
             }
             catch (Exception)
             {
@@ -553,12 +558,14 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin
                     wresp.Close();
                     wresp = null;
                 }
+                throw;
             }
             finally
             {
+                if (wresp != null)
+                    wresp.Close();
                 wr = null;
             }
-            return null;
         }
 
         internal class SecurityToken

@@ -179,6 +179,9 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin
                         // HasExited cannot be polled before the other thread has called Start, so
                         // the loop begins only after this wait.
                         Thread.Sleep(1000); // wait for process to start before entering the loop
+                        // Standard output is read while the script runs, so a script that writes
+                        // more than the pipe holds is not blocked until it is killed.
+                        var output = process.StandardOutput.ReadToEndAsync();
 
                         // kill the process after timeout but rethrow timeout exception
                         for (int i = 1; !process.HasExited && i < TIMEOUT; ++i)
@@ -192,7 +195,7 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin
                             throw new TimeoutException(Properties.Resources.Error_ResourcingProcessTimedOut);
                         }
 
-                        messages = process.StandardOutput.ReadToEnd();
+                        messages = output.Result;
                         System.Console.WriteLine(messages);
                         // Success is judged only by a zero exit code.
                         return process.ExitCode == 0;
@@ -271,9 +274,10 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin
                 if (File.Exists(executablePath))
                     return executablePath;
 
-                // Only the 32-bit lookup returns empty when python.exe is absent. The 64-bit
-                // lookup, and any lookup without a usable registry entry, throws instead.
-                if (pythonDirectoryVersion == PythonArcGISx32Directory)
+                // Only the 64-bit lookup returns empty when python.exe is absent, so Resource
+                // falls back to the 32-bit one. The 32-bit lookup, and any lookup without a
+                // usable registry entry, throws instead.
+                if (pythonDirectoryVersion == PythonArcGISx64Directory)
                     return string.Empty;
             }
                 
