@@ -16,15 +16,15 @@ namespace Tests
             .Select(folder => Path.Combine(folder, "python3")).First(File.Exists);
 
         const string MapDocument = "{'layers':[{'name':'Points','workspacePath':'old.sde','datasetName':'REVTABLEPOINT'}]}";
+        const string SiteJson = @"{'username':'admin','password':'secret','items':[],'extensions':{},'folders':{'/':[],'Reviewer':[
+            {'serviceName':'Map','type':'MapServer','configuredState':'STOPPED','properties':{'filePath':'Map.msd'},'extensions':[]}]}}";
+
         static MapserverResourcingTests()
         {
             // Mono keeps the machine registry in this folder, for the tests and the exes they run,
             // so the keys the tests write stay out of the machine's own.
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
         }
-
-        const string SiteJson = @"{'username':'admin','password':'secret','items':[],'extensions':{},'folders':{'/':[],'Reviewer':[
-            {'serviceName':'Map','type':'MapServer','configuredState':'STOPPED','properties':{'filePath':'Map.msd'},'extensions':[]}]}}";
 
         /// <summary>Runs the example exe under Mono on the site's service Reviewer/Map, whose MXD is <paramref name="mxd"/>.</summary>
         static int RunExample(Site site, string mxd, string python, out string output)
