@@ -26,7 +26,11 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.Example
             var succeeded = new MapserverResourcing().Resource(msdLocation, args[4], out messages, args.Length > 5 ? args[5] : null);
             Console.WriteLine(succeeded);
             Console.WriteLine(handler.RestartService(service));
-            return succeeded ? 0 : 1;
+            // Mono can wait for a long time at a normal exit, or abort, once the process has run a
+            // child process and web requests; Environment.Exit ends it at once.
+            var exitCode = succeeded ? 0 : 1;
+            Environment.Exit(exitCode);
+            return exitCode;
         }
     }
 }
