@@ -11,7 +11,7 @@ namespace Tests
     public class MapserverResourcingTests
     {
         static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-        static readonly string Example = Path.Combine(Root, "001_ESRIReviewerServerDRSConfigUtili", "bin", "ResourceServiceExample.exe");
+        static readonly string Example = Path.Combine(Root, "ESRI.ReviewerServer.DRSConfigUtility", "bin", "ResourceServiceExample.exe");
         static readonly string Python = Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator)
             .Select(folder => Path.Combine(folder, "python3")).First(File.Exists);
 
