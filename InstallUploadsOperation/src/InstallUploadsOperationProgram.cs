@@ -17,8 +17,6 @@ namespace InstallUploadsOperation
 
         #region Application Entry Point
 
-        #endregion Application Entry Point
-
         private static int Main(string[] args)
         {
             string filePath = null;
@@ -59,6 +57,8 @@ namespace InstallUploadsOperation
 
             return ModifyServerTypesDat(filePath);
         }
+
+        #endregion Application Entry Point
 
         /// <summary>
         /// Basic usage message for this console application.
