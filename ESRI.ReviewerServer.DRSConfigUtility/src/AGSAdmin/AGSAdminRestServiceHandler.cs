@@ -278,8 +278,8 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin
         private string ChangeServiceState(JsonService service, string newState)
         {
             var nvc = new NameValueCollection {{"f", "pjson"}};
-            var releaseDatabaseRequest = "/services/" + service + "/" + newState;
-            return HttpAdminRestRequest(releaseDatabaseRequest, nvc);
+            var changeStateRequest = "/services/" + service + "/" + newState;
+            return HttpAdminRestRequest(changeStateRequest, nvc);
         }
 
         private string HttpAdminRestRequest(string urlSuffix, NameValueCollection nvc)
@@ -547,9 +547,9 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin
                 // A failure while getting or reading the response closes it and is rethrown; the
                 // response is closed after it is read as well.
                 wresp = wr.GetResponse();
-                using (var stream2 = wresp.GetResponseStream())
-                using (var sr2 = new StreamReader(stream2))
-                    return sr2.ReadToEnd();
+                using (var responseStream = wresp.GetResponseStream())
+                using (var reader = new StreamReader(responseStream))
+                    return reader.ReadToEnd();
             }
             catch (Exception)
             {
