@@ -260,8 +260,7 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin
             var nvc = new NameValueCollection {{"f", "pjson"}};
             var serviceConfigRequest = "/services/" + service;
             var response = HttpAdminRestRequest(serviceConfigRequest, nvc);
-            var serviceConfig = _serializer.Deserialize<Dictionary<string, object>>(response);
-            return serviceConfig;
+            return _serializer.Deserialize<Dictionary<string, object>>(response);
         }
 
         private string EditService(JsonService service, Dictionary<string, object> newConfiguration)
@@ -289,17 +288,17 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin
             if (_token.IsExpired())
                 GetSecurityToken();
 
-            var request = (HttpWebRequest) WebRequest.Create(CreateUriWithToken(urlSuffix));
+            var request = WebRequest.Create(CreateUriWithToken(urlSuffix));
 
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded";
 
             // Build a string with all the parameters in the required format.
             string postData = "";
-            foreach (var item in nvc.Keys) {
+            foreach (string item in nvc.Keys) {
                 // Only values are URL-encoded, and each pair ends with '&', which is trimmed
                 // below. For example, f=pjson and id="a b" give "f=pjson&id=a+b".
-                postData += string.Format("{0}={1}&", item, WebUtility.UrlEncode(nvc[item.ToString()]));
+                postData += string.Format("{0}={1}&", item, WebUtility.UrlEncode(nvc[item]));
             }
             // ContentLength must be the UTF-8 byte count, not the character count, or non-ASCII
             // values are cut off.
