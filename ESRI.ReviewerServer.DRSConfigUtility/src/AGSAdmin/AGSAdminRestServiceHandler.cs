@@ -543,8 +543,8 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin
             WebResponse wresp = null;
             try
             {
-                // A failure while getting or reading the response closes it and is rethrown; the
-                // response is closed after it is read as well.
+                // A failure while getting or reading the response closes it and is rethrown; once
+                // read, closing its stream closes the response as well.
                 wresp = wr.GetResponse();
                 using (var responseStream = wresp.GetResponseStream())
                 using (var reader = new StreamReader(responseStream))
@@ -561,8 +561,6 @@ namespace ESRI.ReviewerServer.DRSConfigUtility.AGSAdmin
             }
             finally
             {
-                if (wresp != null)
-                    wresp.Close();
                 wr = null;
             }
         }
